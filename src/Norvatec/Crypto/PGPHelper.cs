@@ -81,9 +81,9 @@ namespace Norvatec.Crypto
               "decryptionKeyRing");
           }
 
-          if (secretKey.PublicKey.ValidDays != 0)
+          if (secretKey.PublicKey.GetValidSeconds() != 0)
           {
-            DateTime expiration = secretKey.PublicKey.CreationTime.AddDays(secretKey.PublicKey.ValidDays);
+            DateTime expiration = secretKey.PublicKey.CreationTime.AddSeconds(secretKey.PublicKey.GetValidSeconds());
             if (expiration < DateTime.UtcNow)
             {
               log.Error("Private key should not be used to decrypt the message. The key has expired at " + expiration);
@@ -240,9 +240,9 @@ namespace Norvatec.Crypto
 
             PgpPublicKey publicKey = sigKeyRing.GetPublicKey(op.KeyId);
 
-            if (publicKey != null && publicKey.ValidDays != 0)
+            if (publicKey != null && publicKey.GetValidSeconds() != 0)
             {
-              DateTime expiration = publicKey.CreationTime.AddDays(publicKey.ValidDays);
+              DateTime expiration = publicKey.CreationTime.AddSeconds(publicKey.GetValidSeconds());
               if (expiration < DateTime.UtcNow)
               {
                 if (!PGPHelper.AllowExpiredPublicKey)

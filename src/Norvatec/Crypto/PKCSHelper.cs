@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 
 using System.IO;
 using System.Security.Cryptography;
@@ -56,7 +57,7 @@ namespace Norvatec.Crypto
 
             if (mode == VerificationMode.SignatureAndCert)
             {
-              if (sigInfo.CertState.State != CertValidityCheckState.Valid || !sigInfo.CertState.IsIssuedByTrustedAuthority)
+              if (sigInfo.CertState.State != CertValidationState.Ok || !sigInfo.CertState.IsIssuedByTrustedAuthority)
               {
                 throw new Exception("Selhalo ověření certifikátu");
               }
@@ -64,7 +65,7 @@ namespace Norvatec.Crypto
           }
         }
 
-        return (byte[])signedData.SignedContent.GetContent();
+        return Org.BouncyCastle.Utilities.IO.Streams.ReadAll(((CmsReadable)signedData.SignedContent).GetInputStream());
 
       }
       catch (Exception e)
@@ -97,13 +98,13 @@ namespace Norvatec.Crypto
       VerifySignatureResponse response = new VerifySignatureResponse { IsSigned = true };
 
 
-      IX509Store x509CertStore = signedData.GetCertificates("Collection");
+      var x509CertStore = signedData.GetCertificates();
 
 
       // verify signatures
       foreach (SignerInformation signer in signedData.GetSignerInfos().GetSigners())
       {
-        Org.BouncyCastle.X509.X509Certificate cert = (Org.BouncyCastle.X509.X509Certificate)new ArrayList(x509CertStore.GetMatches(signer.SignerID))[0];
+        Org.BouncyCastle.X509.X509Certificate cert = (Org.BouncyCastle.X509.X509Certificate)x509CertStore.EnumerateMatches(signer.SignerID).First();
 
 
         SignatureInfo sigInfo = new SignatureInfo();
@@ -137,7 +138,7 @@ namespace Norvatec.Crypto
 
         foreach (SignerInformation tsSigner in counterSigners.GetSigners())
         {
-          Org.BouncyCastle.X509.X509Certificate tsCert = (Org.BouncyCastle.X509.X509Certificate)new ArrayList(x509CertStore.GetMatches(tsSigner.SignerID))[0];
+          Org.BouncyCastle.X509.X509Certificate tsCert = (Org.BouncyCastle.X509.X509Certificate)x509CertStore.EnumerateMatches(tsSigner.SignerID).First();
 
           try
           {

@@ -477,7 +477,7 @@ namespace Norvatec.Crypto
             bool dontAppend = false;
             if(reader.AcroForm != null)
             {
-                PdfObject sigFlags = reader.AcroForm.Get(PdfName.SIGFLAGS);
+                PdfObject sigFlags = reader.AcroForm.Get(PdfName.Sigflags);
                 // Bit value 2 of the AcroForm SigFlags entry marks the document as append-only, so
                 // an existing signature would be invalidated by a full rewrite; the stamper is
                 // then forced into incremental append mode.
@@ -503,8 +503,8 @@ namespace Norvatec.Crypto
             if(subFilter == PdfSignatureSubFilter.ETSI_RFC3161)
             {
                 //Prep to create timestamp signature
-                dics = new PdfSignature(PdfName.ADOBE_PPKLITE, PdfName.ETSI_RFC3161);
-                dics.Put(PdfName.TYPE, PdfName.DOCTIMESTAMP);
+                dics = new PdfSignature(PdfName.AdobePpklite, new PdfName("ETSI.RFC3161"));
+                dics.Put(PdfName.TYPE, new PdfName("DocTimeStamp"));
             }
             else
             {
@@ -531,7 +531,7 @@ namespace Norvatec.Crypto
                     AcroFields a = reader.AcroFields;
                     if(a != null)
                     {
-                        System.Collections.ArrayList names = a.GetBlankSignatureNames();
+                        IList<string> names = a.GetBlankSignatureNames();
                         if(names.Count > 0)
                         {
                             sap.SetVisibleSignature((string)names[0]);
@@ -543,7 +543,7 @@ namespace Norvatec.Crypto
                     // no AcroForm field of the same name.
                     if(!fieldUsed && a != null && a.Xfa != null && a.Xfa.TemplateSom != null && a.Xfa.TemplateSom.Name2Node != null)
                     {
-                        foreach(DictionaryEntry entry in a.Xfa.TemplateSom.Name2Node)
+                        foreach(KeyValuePair<string, XmlNode> entry in a.Xfa.TemplateSom.Name2Node)
                         {
                             string key = entry.Key as string;
                             XmlNode val = entry.Value as XmlNode;
@@ -569,19 +569,19 @@ namespace Norvatec.Crypto
                 switch(subFilter)
                 {
                     case PdfSignatureSubFilter.ADBE_PKCS7_DETACHED:
-                        subFilterName = PdfName.ADBE_PKCS7_DETACHED;
+                        subFilterName = PdfName.AdbePkcs7Detached;
                         break;
                     case PdfSignatureSubFilter.ETSI_CADES_DETACHED:
-                        subFilterName = PdfName.ETSI_CADES_DETACHED;
+                        subFilterName = PdfName.EtsiCadesDetached;
                         break;
                     default:
                         throw new NotImplementedException("Podpis typu " + subFilter.ToString() + " není implementován.");
                 }
-                dics = new PdfSignature(PdfName.ADOBE_PPKLITE, subFilterName);
+                dics = new PdfSignature(PdfName.AdobePpklite, subFilterName);
                 dics.Date = new PdfDate(sap.SignDate);
                 // The signer name in the dictionary is the CN taken from the subject of the
                 // signing certificate.
-                dics.Name = PdfPKCS7.GetSubjectFields(chain[0]).GetField("CN");
+                dics.Name = PdfPkcs7.GetSubjectFields(chain[0]).GetField("CN");
                 if(sap.Reason != null)
                     dics.Reason = sap.Reason;
                 if(sap.Location != null)
@@ -596,11 +596,11 @@ namespace Norvatec.Crypto
             //is estimated beforehand and the real contents are written by Close afterwards.
             int estimatedSize = _EstimateSignatureBlobSize(subFilter, useTimestamp);
 
-            Hashtable exc = new Hashtable();
+            System.util.NullValueDictionary<PdfName, int> exc = new System.util.NullValueDictionary<PdfName, int>();
             // The Contents placeholder is written as hex inside angle brackets, so each byte takes
             // two characters plus two for the brackets; an estimate of 8000 bytes reserves 16002
             // characters.
-            exc[PdfName.CONTENTS] = estimatedSize * 2 + 2;
+            exc[PdfName.Contents] = estimatedSize * 2 + 2;
             sap.PreClose(exc);
             Stream source = sap.RangeStream;
 
@@ -662,7 +662,7 @@ namespace Norvatec.Crypto
                 throw new Exception("Výsledná velikost podpisu překročila alokovanou délku pole. Estimate=" + estimatedSize + ", Length=" + sigBlob.Length);
 
             Array.Copy(sigBlob, 0, outC, 0, sigBlob.Length);
-            dic2.Put(PdfName.CONTENTS, new PdfString(outC).SetHexWriting(true));
+            dic2.Put(PdfName.Contents, new PdfString(outC).SetHexWriting(true));
 
             sap.Close(dic2);
         }
@@ -708,7 +708,7 @@ namespace Norvatec.Crypto
 
                     SigningCertificateV2 signCertV2 = new SigningCertificateV2(new EssCertIDv2[]
                     {
-                        new EssCertIDv2(new Org.BouncyCastle.Asn1.X509.AlgorithmIdentifier(GetHashAlgoOid(HashAlgorithm)),hash, issuerSerial)
+                        new EssCertIDv2(new Org.BouncyCastle.Asn1.X509.AlgorithmIdentifier(new DerObjectIdentifier(GetHashAlgoOid(HashAlgorithm))),hash, issuerSerial)
                     });
 
                     cmsSigner.SignedAttributes.Add(new Pkcs9AttributeObject(oid, signCertV2.GetDerEncoded()));
@@ -745,17 +745,17 @@ namespace Norvatec.Crypto
         public static bool IsPDFA(PdfReader reader)
         {
             // Only the PDF/A-1 output intent is recognised.
-            if(reader.Catalog.Contains(PdfName.OUTPUTINTENTS))
+            if(reader.Catalog.Contains(PdfName.Outputintents))
             {
-                PdfArray outputIntents = reader.Catalog.GetAsArray(PdfName.OUTPUTINTENTS);
+                PdfArray outputIntents = reader.Catalog.GetAsArray(PdfName.Outputintents);
                 if(outputIntents != null)
                 {
                     for(int i = 0; i < outputIntents.Size; i++)
                     {
                         PdfDictionary outputIntent = PdfReader.GetPdfObjectRelease(outputIntents[i]) as PdfDictionary;
                         if(outputIntent != null
-                            && PdfName.OUTPUTINTENT.Equals(outputIntent.Get(PdfName.TYPE))
-                            && PdfName.GTS_PDFA1.Equals(outputIntent.Get(PdfName.S)))
+                            && PdfName.Outputintent.Equals(outputIntent.Get(PdfName.TYPE))
+                            && PdfName.GtsPdfa1.Equals(outputIntent.Get(PdfName.S)))
                         {
                             return true;
                         }
@@ -869,7 +869,7 @@ namespace Norvatec.Crypto
             block.Add(new DerTaggedObject(0, new DerSequence(content2)));
 
             MemoryStream bOut = new MemoryStream();
-            Asn1OutputStream dout = new Asn1OutputStream(bOut);
+            Asn1OutputStream dout = Asn1OutputStream.Create(bOut);
             dout.WriteObject(new DerSequence(block));
             dout.Close();
 
@@ -1086,9 +1086,6 @@ namespace Norvatec.Crypto
                 RegisterFontDirectoriesOnce();
                 sap.Layer2Font = FontFactory.GetFont(fontName, BaseFont.IDENTITY_H, false);
             }
-            sap.Layer2TextAlignment = textAlignment;
-            sap.Layer2TextVAlignment = textVAlignment;
-            sap.AlternateName = alternateName;
         }
 
         float ConvertSizeToPT(string sizeStr)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Windows.Forms;
 
@@ -13,6 +14,8 @@ using Org.BouncyCastle.Asn1.Cms;
 using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.X509.Store;
 using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Tsp;
 
 
 
@@ -50,21 +53,33 @@ namespace Norvatec.Crypto
       }
 
       AcroFields af = reader.AcroFields;
-      ArrayList names = af.GetSignatureNames();
+      IList<string> names = af.GetSignatureNames();
 
       VerifySignatureResponse response = new VerifySignatureResponse { IsSigned = (names.Count > 0) };
 
       for (int k = 0; k < names.Count; ++k)
       {
         string name = (string)names[k];
-        PdfPKCS7 pk = af.VerifySignature(name);
+        PdfPkcs7 pk = af.VerifySignature(name);
+        PdfDictionary sigDict = af.GetSignatureDictionary(name);
+        PdfObject subFilter = sigDict.Get(PdfName.Subfilter);
+
+        // A document timestamp (ETSI.RFC3161) is checked here: its /Contents is the token, whose
+        // message imprint is the digest of the signed byte ranges.
+        TimeStampToken docTimestamp = null;
+        IDigest docDigest = null;
+        if (new PdfName("ETSI.RFC3161").Equals(subFilter))
+        {
+          docTimestamp = new TimeStampToken(new CmsSignedData(sigDict.GetAsString(PdfName.Contents).GetOriginalBytes()));
+          docDigest = DigestUtilities.GetDigest(docTimestamp.TimeStampInfo.MessageImprintAlgOid);
+        }
 
         // Compute signed area size
         int signedAreaSize = 0;
         bool isSignatureFormatValid = false;
         try
         {
-          PdfArray b = af.GetSignatureDictionary(name).Get(PdfName.BYTERANGE) as PdfArray;
+          PdfArray b = af.GetSignatureDictionary(name).Get(PdfName.Byterange) as PdfArray;
           if (b != null && b.ArrayList.Count > 0 && b.ArrayList.Count % 2 == 0)
           {
             int arraySize = data.Length;
@@ -80,6 +95,10 @@ namespace Norvatec.Crypto
               }
 
               signedAreaSize += length;
+              if (docDigest != null)
+              {
+                docDigest.BlockUpdate(data, start, length);
+              }
 
             }
 
@@ -91,8 +110,8 @@ namespace Norvatec.Crypto
 
         SignatureInfo sigInfo = new SignatureInfo();
         sigInfo._SignedAreaSize = (uint)signedAreaSize;
-        sigInfo.IsTimestampOnly = pk.IsTsp;
-        sigInfo.IsAdES = pk.IsCades;
+        sigInfo.IsTimestampOnly = docTimestamp != null;
+        sigInfo.IsAdES = PdfName.EtsiCadesDetached.Equals(subFilter);
 
         Org.BouncyCastle.X509.X509Certificate cert = pk.SigningCertificate;
 
@@ -104,16 +123,28 @@ namespace Norvatec.Crypto
           sigInfo.CertNumber = Utils.ToHexString(cert.SerialNumber.ToByteArray());
         }
 
-        sigInfo.SignatureOK = isSignatureFormatValid && pk.Verify();
+        bool docTimestampOk = false;
+        if (docTimestamp != null)
+        {
+          try
+          {
+            docTimestamp.Validate(docTimestamp.GetCertificates().EnumerateMatches(docTimestamp.SignerID).First());
+            docTimestampOk = Org.BouncyCastle.Utilities.Arrays.AreEqual(DigestUtilities.DoFinal(docDigest), docTimestamp.TimeStampInfo.GetMessageImprintDigest());
+          }
+          catch { }
+        }
+
+        sigInfo.SignatureOK = isSignatureFormatValid && (docTimestamp != null ? docTimestampOk : pk.Verify());
 
         X509Certificate2 cert2 = new X509Certificate2(cert.GetEncoded());
 
-        if (pk.TimeStampToken != null)
+        TimeStampToken tsToken = docTimestamp ?? pk.TimeStampToken;
+        if (tsToken != null)
         {
-          sigInfo.QTSTime = new DateTime(pk.TimeStampDate.Ticks, DateTimeKind.Utc);
+          sigInfo.QTSTime = new DateTime(tsToken.TimeStampInfo.GenTime.Ticks, DateTimeKind.Utc);
 
-          sigInfo.QTSState = (pk.VerifyTimestampImprint()) ? (QTimestampState.Success) : (QTimestampState.Fail);
-          sigInfo.TimeStampToken = pk.TimeStampToken;
+          sigInfo.QTSState = (docTimestamp != null ? docTimestampOk : pk.VerifyTimestampImprint()) ? (QTimestampState.Success) : (QTimestampState.Fail);
+          sigInfo.TimeStampToken = tsToken;
 
           if (!sigInfo.IsTimestampOnly)
           {
@@ -123,18 +154,18 @@ namespace Norvatec.Crypto
 
 
           Org.BouncyCastle.X509.X509Certificate tsCert =
-              (Org.BouncyCastle.X509.X509Certificate)new ArrayList(pk.TimeStampToken.GetCertificates("Collection").GetMatches(pk.TimeStampToken.SignerID))[0];
+              tsToken.GetCertificates().EnumerateMatches(tsToken.SignerID).First();
 
           X509Certificate2 tsCert2 = new X509Certificate2(tsCert.GetEncoded());
 
           sigInfo.QTSCertState = CertValidator.Validate(tsCert2, sigInfo.QTSTime.Value, true);
 
 
-          sigInfo.QTSIssuer = pk.TimeStampToken.SignerID.Issuer.ToString();
+          sigInfo.QTSIssuer = tsToken.SignerID.Issuer.ToString();
 
-          if (pk.TimeStampToken.TimeStampInfo.Tsa != null)
+          if (tsToken.TimeStampInfo.Tsa != null)
           {
-            sigInfo.QTSAuthority = pk.TimeStampToken.TimeStampInfo.Tsa.Name.ToString();
+            sigInfo.QTSAuthority = tsToken.TimeStampInfo.Tsa.Name.ToString();
           }
           else if (tsCert.SubjectDN != null)
           {

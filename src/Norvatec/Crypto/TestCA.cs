@@ -6,6 +6,7 @@ using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Crypto.Prng;
 using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Operators;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.Asn1.X509;
 
@@ -35,8 +36,7 @@ namespace Norvatec.Crypto
             certGen.SetNotAfter(validTo);
             certGen.SetSubjectDN(_DnX509);
             certGen.SetPublicKey(kp.Public);
-            certGen.SetSignatureAlgorithm("SHA1WithRSA");
-            Org.BouncyCastle.X509.X509Certificate cert = certGen.Generate (kp.Private, new SecureRandom());
+            Org.BouncyCastle.X509.X509Certificate cert = certGen.Generate (new Asn1SignatureFactory("SHA1WithRSA", kp.Private, new SecureRandom()));
             _BcCert = cert;
         }
         
@@ -59,7 +59,6 @@ namespace Norvatec.Crypto
             certGen.SetNotAfter (validTo);
             certGen.SetSubjectDN (subjectDN);
             certGen.SetPublicKey (kp.Public);
-            certGen.SetSignatureAlgorithm ("SHA1WithRsa");
             certGen.AddExtension (
                 X509Extensions.AuthorityKeyIdentifier,
                 false,
@@ -68,7 +67,7 @@ namespace Norvatec.Crypto
                 X509Extensions.SubjectKeyIdentifier,
                 false,
                 new Org.BouncyCastle.X509.Extension.SubjectKeyIdentifierStructure(kp.Public));
-            Org.BouncyCastle.X509.X509Certificate cert = certGen.Generate (_kp.Private);
+            Org.BouncyCastle.X509.X509Certificate cert = certGen.Generate (new Asn1SignatureFactory("SHA1WithRsa", _kp.Private));
             return new X509Certificate2(cert.GetEncoded());
         }
     }

@@ -209,7 +209,7 @@ namespace Norvatec.Crypto
 
             //-- Test the signing certificate (like CAdES) --//
             {
-                Org.BouncyCastle.X509.X509Certificate signCert = (Org.BouncyCastle.X509.X509Certificate)(new ArrayList(tsResp.TimeStampToken.GetCertificates("Collection").GetMatches(tsResp.TimeStampToken.SignerID)))[0];
+                Org.BouncyCastle.X509.X509Certificate signCert = tsResp.TimeStampToken.GetCertificates().EnumerateMatches(tsResp.TimeStampToken.SignerID).First();
                 try
                 {
                     TspUtil.ValidateCertificate(signCert);

@@ -1,0 +1,9 @@
+namespace telroVo
+{
+    /// <summary>
+    /// Obecná konfigurace komunikátoru, implementuje ji Configuration.
+    /// </summary>
+    public interface IConfiguration
+    {
+    }
+}
