@@ -114,9 +114,9 @@ namespace Norvatec.Crypto
         sigInfo.CertNumber = Utils.ToHexString(cert.SerialNumber.ToByteArray());
 
         Org.BouncyCastle.Asn1.Cms.Attribute signingTime = signer.SignedAttributes[PkcsObjectIdentifiers.Pkcs9AtSigningTime];
-        if (signingTime != null && signingTime.AttrValues.Count == 1 && signingTime.AttrValues[0] is DerUtcTime)
+        if (signingTime != null && signingTime.AttrValues.Count == 1 && signingTime.AttrValues[0] is Asn1UtcTime)
         {
-          DerUtcTime datum = (DerUtcTime)signingTime.AttrValues[0];
+          Asn1UtcTime datum = (Asn1UtcTime)signingTime.AttrValues[0];
           sigInfo.SignTime = datum.ToAdjustedDateTime();
         }
 
@@ -159,9 +159,9 @@ namespace Norvatec.Crypto
             sigInfo.QTSIssuer = tsCert.IssuerDN.ToString();
 
             Org.BouncyCastle.Asn1.Cms.Attribute qtsigningTime = tsSigner.SignedAttributes[PkcsObjectIdentifiers.Pkcs9AtSigningTime];
-            if (qtsigningTime != null && qtsigningTime.AttrValues.Count == 1 && qtsigningTime.AttrValues[0] is DerUtcTime)
+            if (qtsigningTime != null && qtsigningTime.AttrValues.Count == 1 && qtsigningTime.AttrValues[0] is Asn1UtcTime)
             {
-              DerUtcTime tstamp = (DerUtcTime)qtsigningTime.AttrValues[0];
+              Asn1UtcTime tstamp = (Asn1UtcTime)qtsigningTime.AttrValues[0];
               sigInfo.QTSTime = tstamp.ToAdjustedDateTime();
             }
 

@@ -1,0 +1,118 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.Pkcs;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Pkcs;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509;
+
+namespace Security.Tests
+{
+    /// <summary>
+    /// Certificates with private keys for the tests, and the CurrentUser stores they go into.
+    /// </summary>
+    public static class TestCerts
+    {
+        public const string Password = "heslo";
+
+        private static readonly Lazy<X509Certificate2> _Signer = new Lazy<X509Certificate2>(() => Create("CN=Jan Tester, O=Firma, E=jan@example.cz", null));
+
+        /// <summary>A self-signed signing certificate with its key.</summary>
+        public static X509Certificate2 Signer { get { return _Signer.Value; } }
+
+        /// <summary>
+        /// Makes a self-signed certificate with an RSA key. Mono's key store writes a key whose
+        /// parameters have leading zero bytes in a form it can't read back, so such keys are skipped.
+        /// </summary>
+        public static X509Certificate2 Create(string subject, Action<X509V3CertificateGenerator> extensions)
+        {
+            RSAParameters p;
+            do
+            {
+                using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(2048))
+                {
+                    p = rsa.ExportParameters(true);
+                }
+            }
+            while (new[] { p.Modulus, p.D, p.P, p.Q, p.DP, p.DQ, p.InverseQ }.Any(b => b[0] == 0));
+            AsymmetricCipherKeyPair kp = DotNetUtilities.GetRsaKeyPair(p);
+
+            X509Name name = new X509Name(subject);
+            X509V3CertificateGenerator gen = new X509V3CertificateGenerator();
+            gen.SetSerialNumber(BigInteger.ProbablePrime(120, new Random()));
+            gen.SetIssuerDN(name);
+            gen.SetSubjectDN(name);
+            gen.SetNotBefore(DateTime.UtcNow.AddDays(-1));
+            gen.SetNotAfter(DateTime.UtcNow.AddDays(30));
+            gen.SetPublicKey(kp.Public);
+            if (extensions != null)
+                extensions(gen);
+            Org.BouncyCastle.X509.X509Certificate cert = gen.Generate(new Asn1SignatureFactory("SHA256WithRSA", kp.Private));
+            return new X509Certificate2(ToPfx(cert, kp.Private), Password, X509KeyStorageFlags.Exportable);
+        }
+
+        /// <summary>A PFX that Mono reads (3DES and a SHA-1 MAC).</summary>
+        public static byte[] ToPfx(Org.BouncyCastle.X509.X509Certificate cert, AsymmetricKeyParameter key)
+        {
+            Pkcs12Store store = new Pkcs12StoreBuilder()
+                .SetKeyAlgorithm(PkcsObjectIdentifiers.PbeWithShaAnd3KeyTripleDesCbc)
+                .SetCertAlgorithm(PkcsObjectIdentifiers.PbeWithShaAnd3KeyTripleDesCbc)
+                .Build();
+            store.SetKeyEntry("key", new AsymmetricKeyEntry(key), new[] { new X509CertificateEntry(cert) });
+            MemoryStream ms = new MemoryStream();
+            store.Save(ms, Password.ToCharArray(), new SecureRandom());
+            return ms.ToArray();
+        }
+
+        /// <summary>
+        /// Puts a certificate with its key into the CurrentUser My store the way README says (Mono's certmgr).
+        /// </summary>
+        public static void AddToMyStoreWithKey(X509Certificate2 cert)
+        {
+            string pfx = Path.GetTempFileName();
+            File.WriteAllBytes(pfx, cert.Export(X509ContentType.Pfx, Password));
+            try
+            {
+                Certmgr("-add -c -p " + Password + " My " + pfx);
+                Certmgr("-importKey -c -p " + Password + " My " + pfx);
+            }
+            finally
+            {
+                File.Delete(pfx);
+            }
+        }
+
+        private static void Certmgr(string args)
+        {
+            using (Process p = Process.Start(new ProcessStartInfo("certmgr", args) { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+            }
+        }
+
+        public static void AddToStore(StoreName name, X509Certificate2 cert)
+        {
+            X509Store store = new X509Store(name, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadWrite);
+            store.Add(cert);
+            store.Close();
+        }
+
+        public static void RemoveFromStore(StoreName name, X509Certificate2 cert)
+        {
+            X509Store store = new X509Store(name, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadWrite);
+            store.Remove(cert);
+            store.Close();
+        }
+    }
+}
