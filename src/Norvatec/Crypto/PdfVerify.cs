@@ -70,7 +70,7 @@ namespace Norvatec.Crypto
         IDigest docDigest = null;
         if (new PdfName("ETSI.RFC3161").Equals(subFilter))
         {
-          docTimestamp = new TimeStampToken(new CmsSignedData(sigDict.GetAsString(PdfName.Contents).GetOriginalBytes()));
+          docTimestamp = new TimeStampToken(new CmsSignedData(new System.IO.MemoryStream(sigDict.GetAsString(PdfName.Contents).GetOriginalBytes())));
           docDigest = DigestUtilities.GetDigest(docTimestamp.TimeStampInfo.MessageImprintAlgOid);
         }
 
@@ -143,7 +143,15 @@ namespace Norvatec.Crypto
         {
           sigInfo.QTSTime = new DateTime(tsToken.TimeStampInfo.GenTime.Ticks, DateTimeKind.Utc);
 
-          sigInfo.QTSState = (docTimestamp != null ? docTimestampOk : pk.VerifyTimestampImprint()) ? (QTimestampState.Success) : (QTimestampState.Fail);
+          // The served PdfPkcs7.VerifyTimestampImprint hashes with SHA-1 only: the imprint of a signature
+          // timestamp is checked here with the token's own algorithm over the signature value.
+          bool imprintOk = docTimestampOk;
+          if (docTimestamp == null)
+          {
+            byte[] signatureValue = new CmsSignedData(new System.IO.MemoryStream(sigDict.GetAsString(PdfName.Contents).GetOriginalBytes())).GetSignerInfos().GetSigners().First().GetSignature();
+            imprintOk = Org.BouncyCastle.Utilities.Arrays.AreEqual(DigestUtilities.CalculateDigest(tsToken.TimeStampInfo.MessageImprintAlgOid, signatureValue), tsToken.TimeStampInfo.GetMessageImprintDigest());
+          }
+          sigInfo.QTSState = imprintOk ? (QTimestampState.Success) : (QTimestampState.Fail);
           sigInfo.TimeStampToken = tsToken;
 
           if (!sigInfo.IsTimestampOnly)
