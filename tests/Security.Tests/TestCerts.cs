@@ -34,6 +34,12 @@ namespace Security.Tests
         /// </summary>
         public static X509Certificate2 Create(string subject, Action<X509V3CertificateGenerator> extensions)
         {
+            return new X509Certificate2(CreatePfx(subject, extensions), Password, X509KeyStorageFlags.Exportable);
+        }
+
+        /// <summary>A PFX with a new self-signed certificate and its key.</summary>
+        public static byte[] CreatePfx(string subject, Action<X509V3CertificateGenerator> extensions)
+        {
             RSAParameters p;
             do
             {
@@ -56,15 +62,16 @@ namespace Security.Tests
             if (extensions != null)
                 extensions(gen);
             Org.BouncyCastle.X509.X509Certificate cert = gen.Generate(new Asn1SignatureFactory("SHA256WithRSA", kp.Private));
-            return new X509Certificate2(ToPfx(cert, kp.Private), Password, X509KeyStorageFlags.Exportable);
+            return ToPfx(cert, kp.Private);
         }
 
-        /// <summary>A PFX that Mono reads (3DES and a SHA-1 MAC).</summary>
+        /// <summary>A PFX that Mono reads (DER, 3DES and a SHA-1 MAC).</summary>
         public static byte[] ToPfx(Org.BouncyCastle.X509.X509Certificate cert, AsymmetricKeyParameter key)
         {
             Pkcs12Store store = new Pkcs12StoreBuilder()
                 .SetKeyAlgorithm(PkcsObjectIdentifiers.PbeWithShaAnd3KeyTripleDesCbc)
                 .SetCertAlgorithm(PkcsObjectIdentifiers.PbeWithShaAnd3KeyTripleDesCbc)
+                .SetUseDerEncoding(true)
                 .Build();
             store.SetKeyEntry("key", new AsymmetricKeyEntry(key), new[] { new X509CertificateEntry(cert) });
             MemoryStream ms = new MemoryStream();
@@ -75,10 +82,10 @@ namespace Security.Tests
         /// <summary>
         /// Puts a certificate with its key into the CurrentUser My store the way README says (Mono's certmgr).
         /// </summary>
-        public static void AddToMyStoreWithKey(X509Certificate2 cert)
+        public static void AddToMyStoreWithKey(byte[] pfxData)
         {
-            string pfx = Path.GetTempFileName();
-            File.WriteAllBytes(pfx, cert.Export(X509ContentType.Pfx, Password));
+            string pfx = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".pfx");
+            File.WriteAllBytes(pfx, pfxData);
             try
             {
                 Certmgr("-add -c -p " + Password + " My " + pfx);

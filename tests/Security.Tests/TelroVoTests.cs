@@ -1,0 +1,104 @@
+using System.Security.Cryptography.X509Certificates;
+using System.Xml;
+using Norvatec.Crypto.SoapSec;
+using telroVo;
+using Xunit;
+
+namespace Security.Tests
+{
+    public class TelroVoTests
+    {
+        private const string Ns = "http://www.vendor.example/telreTia/v0200";
+        private const string Query = "<?xml version=\"1.0\"?><telreTia:Request xmlns:telreTia=\"" + Ns + "\"><telreTia:Query>obec Brno</telreTia:Query></telreTia:Request>";
+
+        public TelroVoTests()
+        {
+            StandIns.Start();
+        }
+
+        private static Response Send(string url, string input, string envelope, int appendIAA, string secSign,
+                                     string certSn = null, bool secCrypt = false, string password = null, string passwordHash = null)
+        {
+            return new Comunicate().DoComunicate(url, ref input, null, 0, null, null, null, certSn, envelope, appendIAA, null,
+                                                 secSign, secCrypt, password, passwordHash);
+        }
+
+        private static XmlDocument Load(string xml)
+        {
+            XmlDocument doc = new XmlDocument { PreserveWhitespace = true };
+            doc.LoadXml(xml);
+            return doc;
+        }
+
+        [Fact]
+        public void SendsSignedQuery()
+        {
+            byte[] pfx = TestCerts.CreatePfx("CN=Jan Tester, O=Firma, E=jan@example.cz", null);
+            X509Certificate2 cert = new X509Certificate2(pfx, TestCerts.Password);
+            TestCerts.AddToMyStoreWithKey(pfx);
+            try
+            {
+                Response r = Send(StandIns.TelretiaUrl, Query, "SOA", (int)AppendIAA.EXTENDED, "TELRETIA", cert.SerialNumber);
+                Assert.True(r.ExC == "0", r.ExT);
+                XmlDocument reply = Load(r.resp);
+                X509Certificate2 signer;
+                Assert.Equal(SignatureState.Valid, new TelretiaSoapSec().VerifySignature(reply, out signer));
+                Assert.Equal(cert.Thumbprint, signer.Thumbprint);
+                XmlElement uid = (XmlElement)reply.GetElementsByTagName("UIDkey", Ns)[0];
+                Assert.Equal(cert.SerialNumber, uid.GetAttribute("certificateSN"));
+                Assert.Equal("jan@example.cz", uid.GetAttribute("email"));
+                Assert.Equal("Jan Tester", uid.GetAttribute("certificateOwner"));
+            }
+            finally
+            {
+                TestCerts.RemoveFromStore(StoreName.My, cert);
+            }
+        }
+
+        [Fact]
+        public void HashTokenAndBizTalkEnvelope()
+        {
+            Response hashed = Send(StandIns.TelretiaUrl, Query, "SOA", 0, "SHA512HASH", password: "heslo");
+            Assert.Equal("0", hashed.ExC);
+            Assert.Equal(SignatureState.Valid, Sha512HashSec.VerifyTelretiaHash(Load(hashed.resp), Sha512HashSec.CreatePasswordHash("heslo")));
+
+            Assert.Equal("X130003", Send(StandIns.TelretiaUrl, Query, "SOA", 0, "SHA512HASH", password: " ").ExC);
+
+            Response sob = Send(StandIns.TelretiaUrl, Query, "SOB", 0, null);
+            Assert.Equal("0", sob.ExC);
+            XmlDocument doc = Load(sob.resp);
+            Assert.Single(doc.GetElementsByTagName("endpoints", "http://schemas.biztalk.org/btf-2-0/endpoints"));
+            Assert.Single(doc.GetElementsByTagName("Query", Ns));
+        }
+
+        [Fact]
+        public void ShortUrlReturnsBuiltQueryInOrder()
+        {
+            Response r = Send("", Query, "NO", (int)AppendIAA.EXTENDED, null);
+            Assert.Equal("0", r.ExC);
+            XmlElement request = Load(r.resp).DocumentElement;
+            Assert.Equal(new[] { "UIDkey", "TimeStamp", "AppInfo", "Query" },
+                         new[] { request.ChildNodes[0].LocalName, request.ChildNodes[1].LocalName, request.ChildNodes[2].LocalName, request.ChildNodes[3].LocalName });
+        }
+
+        [Fact]
+        public void QueryErrorsComeBackAsCodes()
+        {
+            Assert.Equal("X000003", Send(StandIns.TelretiaUrl, Query, "SOA", 0, null, secCrypt: true).ExC);
+            Assert.Equal("X100001", Send(StandIns.TelretiaUrl, "obec Brno", "SOA", 0, null).ExC);
+            Assert.Equal("X111113", Send(StandIns.TelretiaUrl, Query, "ISVS", 0, null).ExC);
+            Assert.Equal("X111112", Send(StandIns.TelretiaUrl, Query, "99", 0, null).ExC);
+            Assert.Equal("X200001", Send("http://127.0.0.1:1/", Query, "SOA", 0, null).ExC);
+            Assert.Throws<ResponseException>(() => new CreateQuery(new CommunicateConfiguration { SrvInput = "" }));
+        }
+
+        [Fact]
+        public void ConfigurationStringsThatDontParse()
+        {
+            Response envelope = Send(StandIns.TelretiaUrl, Query, "soa", 0, null);
+            Assert.Equal("XConf002", envelope.ExC);
+            Assert.Equal("Envelope", envelope.ExT);
+            Assert.Equal("SecSign", Send(StandIns.TelretiaUrl, Query, "SOA", 0, "RSA").ExT);
+        }
+    }
+}
