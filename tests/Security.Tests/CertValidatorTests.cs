@@ -33,7 +33,7 @@ namespace Security.Tests
             TestCA ca = new TestCA("Untrusted Root " + Guid.NewGuid());
             X509Certificate2 leaf = ca.GenCert("Leaf");
             CertValidatorResponse r = CertValidator.Validate(leaf, DateTime.Now, true);
-            Assert.NotEqual(CertValidationState.Ok, r.State);
+            Assert.Equal(CertValidationState.PartialChain, r.State);
             Assert.False(r.RevocationChecked);
             Assert.True(r.RevocationUnknown);
 

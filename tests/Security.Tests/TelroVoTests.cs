@@ -52,6 +52,7 @@ namespace Security.Tests
             finally
             {
                 TestCerts.RemoveFromStore(StoreName.My, cert);
+                TestCerts.RemoveKey(cert);
             }
         }
 

@@ -97,6 +97,20 @@ namespace Security.Tests
             }
         }
 
+        /// <summary>
+        /// Removes the key certmgr stored: Mono names its container by the SHA-256 hash of the
+        /// certificate's TBS part (the certificates here are signed with SHA256WithRSA).
+        /// </summary>
+        public static void RemoveKey(X509Certificate2 cert)
+        {
+            byte[] tbs = new X509CertificateParser().ReadCertificate(cert.RawData).GetTbsCertificate();
+            string name = BitConverter.ToString(SHA256.Create().ComputeHash(tbs)).Replace("-", "");
+            using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(new CspParameters { KeyContainerName = name }))
+            {
+                rsa.PersistKeyInCsp = false;
+            }
+        }
+
         private static void Certmgr(string args)
         {
             using (Process p = Process.Start(new ProcessStartInfo("certmgr", args) { UseShellExecute = false, RedirectStandardOutput = true }))
