@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml;
 using Norvatec.Crypto.SoapSec;
@@ -17,9 +19,9 @@ namespace Security.Tests
         }
 
         private static Response Send(string url, string input, string envelope, int appendIAA, string secSign,
-                                     string certSn = null, bool secCrypt = false, string password = null, string passwordHash = null)
+                                     string certSn = null, bool secCrypt = false, string password = null, string passwordHash = null, string srvUcer = null)
         {
-            return new Comunicate().DoComunicate(url, ref input, null, 0, null, null, null, certSn, envelope, appendIAA, null,
+            return new Comunicate().DoComunicate(url, ref input, null, 0, null, null, srvUcer, certSn, envelope, appendIAA, null,
                                                  secSign, secCrypt, password, passwordHash);
         }
 
@@ -65,8 +67,13 @@ namespace Security.Tests
 
             Assert.Equal("X130003", Send(StandIns.TelretiaUrl, Query, "SOA", 0, "SHA512HASH", password: " ").ExC);
 
-            Response sob = Send(StandIns.TelretiaUrl, Query, "SOB", 0, null);
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(dir);
+            Response sob = Send(StandIns.TelretiaUrl, Query, "SOB", 0, null, srvUcer: dir);
             Assert.Equal("0", sob.ExC);
+            // the reply is also stored in the srvUcer directory
+            Assert.Equal(sob.resp, File.ReadAllText(Assert.Single(Directory.GetFiles(dir))));
+            Directory.Delete(dir, true);
             XmlDocument doc = Load(sob.resp);
             Assert.Single(doc.GetElementsByTagName("endpoints", "http://schemas.biztalk.org/btf-2-0/endpoints"));
             Assert.Single(doc.GetElementsByTagName("Query", Ns));
