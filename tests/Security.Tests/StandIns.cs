@@ -1,4 +1,8 @@
 using Stubs.Servers;
+using Xunit;
+
+// The tests share certificate stores, Mono's key store and one signing key: they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Security.Tests
 {
