@@ -1,6 +1,5 @@
 // Stand-in for a telreTia server (telroVo's SendQuery, HttpServerAvailabilityTester).
 // Answers a POST with 200 and the document it received, so a run can read back what the client sent.
-using System;
 using System.IO;
 using System.Net;
 using System.Threading;
@@ -20,11 +19,6 @@ namespace Stubs.Servers
         {
             _Listener.Start();
             new Thread(Serve) { IsBackground = true }.Start();
-        }
-
-        public void Stop()
-        {
-            _Listener.Close();
         }
 
         private void Serve()

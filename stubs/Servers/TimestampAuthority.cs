@@ -59,11 +59,6 @@ namespace Stubs.Servers
             new Thread(Serve) { IsBackground = true }.Start();
         }
 
-        public void Stop()
-        {
-            _Listener.Close();
-        }
-
         private void Serve()
         {
             while (_Listener.IsListening)
