@@ -62,7 +62,7 @@ namespace telroVo
             return _Communicate(conf);
         }
 
-        private Response _Communicate(CommunicateConfiguration config)
+        internal Response _Communicate(CommunicateConfiguration config)
         {
             Response resp;
             SendConfiguration sc;

@@ -9,7 +9,7 @@ namespace telroVo
     /// </summary>
     class Program
     {
-        static int Main(string[] args)
+        internal static int Main(string[] args)
         {
             if (args.Length != 2)
             {
@@ -24,15 +24,18 @@ namespace telroVo
                 {
                     conf = (CommunicateConfiguration)new XmlSerializer(typeof(CommunicateConfiguration)).Deserialize(reader);
                 }
-                string input = File.ReadAllText(args[1]);
-                resp = new Comunicate().DoComunicate(conf.SrvUrl, ref input, conf.SrvCert, conf.SrvAut ?? 0, conf.SrvLogin, conf.SrvPwd,
-                    conf.SrvUcer, conf.XmlSignCertSn, conf.EnvelopeAsString, (int)(conf.AppendIAA ?? AppendIAA.NONE), conf.SystemID,
-                    conf.SecSignAsString, conf.SecCrypt ?? false, conf.LdapPassword, conf.LdapPasswordHash);
+                conf.SrvInput = File.ReadAllText(args[1]);
+                resp = new Comunicate()._Communicate(conf);
             }
             catch (InvalidOperationException ex) when (ex.InnerException is ResponseException)
             {
                 // a configuration string that doesn't parse
                 resp = new Response(ex.InnerException.Message);
+            }
+            catch (Exception ex)
+            {
+                // a CONFIG or INPUT that can't be read
+                resp = new Response("Chyba aplikace", "1", ex.Message);
             }
             Console.WriteLine("ExC: " + resp.ExC);
             Console.WriteLine("ExT: " + resp.ExT);

@@ -1,5 +1,9 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml;
 using Norvatec.Crypto.SoapSec;
@@ -107,6 +111,50 @@ namespace Security.Tests
             Assert.Equal("XConf002", envelope.ExC);
             Assert.Equal("Envelope", envelope.ExT);
             Assert.Equal("SecSign", Send(StandIns.TelretiaUrl, Query, "SOA", 0, "RSA").ExT);
+        }
+
+        [Fact]
+        public void StartSendsThroughConfiguredProxyWithSoapAction()
+        {
+            // a proxy on this machine that answers by itself; srvURL is reachable only through it
+            TcpListener proxy = new TcpListener(IPAddress.Loopback, 0);
+            proxy.Start();
+            Task<string> head = Task.Run(() =>
+            {
+                using (TcpClient client = proxy.AcceptTcpClient())
+                {
+                    NetworkStream stream = client.GetStream();
+                    StringBuilder received = new StringBuilder();
+                    while (!received.ToString().Contains("\r\n\r\n"))
+                    {
+                        received.Append((char)stream.ReadByte());
+                    }
+                    byte[] reply = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 10\r\nConnection: close\r\n\r\n<a>ok</a>\n");
+                    stream.Write(reply, 0, reply.Length);
+                    return received.ToString();
+                }
+            });
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(dir);
+            string config = Path.Combine(dir, "config.xml"), input = Path.Combine(dir, "query.xml");
+            File.WriteAllText(input, Query);
+            File.WriteAllText(config, "<Config><proxyAddress>127.0.0.1</proxyAddress><proxyPort>" + ((IPEndPoint)proxy.LocalEndpoint).Port
+                + "</proxyPort><srvURL>http://telretia.invalid/</srvURL><Envelope>SOA</Envelope><SOAPAction>urn:dotaz</SOAPAction></Config>");
+            try
+            {
+                Assert.Equal(0, Program.Main(new[] { config, input }));
+                Assert.StartsWith("POST http://telretia.invalid/ ", head.Result);
+                Assert.Contains("SOAPAction: urn:dotaz", head.Result);
+
+                // a CONFIG that doesn't read is reported, not thrown
+                File.WriteAllText(config, "<Config><srvAut>abc</srvAut></Config>");
+                Assert.Equal(1, Program.Main(new[] { config, input }));
+            }
+            finally
+            {
+                proxy.Stop();
+                Directory.Delete(dir, true);
+            }
         }
     }
 }
