@@ -304,16 +304,17 @@ namespace telroVo
                 if (value !=null && value.Count>0)
                 {
                     Type t = this.GetType();
-                    // The dictionary's own entries are never read: every public property of
-                    // AdditionalParams is copied onto the property of the same name here, ignoring
-                    // case.
-                    foreach (PropertyInfo ap in this.AdditionalParams.GetType().GetProperties())
+                    // Each entry named like a public field of AdditionalParams, ignoring case, is
+                    // converted to that field's type and set on the member of the same name here.
+                    foreach (KeyValuePair<string, string> entry in value)
                     {
                         try
                         {
-                            // Members with no matching property, or whose value cannot be
+                            // Entries with no matching member, or whose value cannot be
                             // assigned, are skipped silently by the empty catch.
-                            t.GetProperty(ap.Name, BindingFlags.IgnoreCase | BindingFlags.Public | BindingFlags.Instance).SetValue(this, ap.GetValue(this.AdditionalParams, null),null);
+                            FieldInfo ap = this.AdditionalParams.GetType().GetField(entry.Key, BindingFlags.IgnoreCase | BindingFlags.Public | BindingFlags.Instance);
+                            t.InvokeMember(ap.Name, BindingFlags.SetField | BindingFlags.SetProperty | BindingFlags.IgnoreCase | BindingFlags.Public | BindingFlags.Instance, null, this,
+                                new object[] { Convert.ChangeType(entry.Value, Nullable.GetUnderlyingType(ap.FieldType) ?? ap.FieldType) });
                         }
                         catch { }
                     }

@@ -174,7 +174,7 @@ namespace telroVo
                         }
                         catch (System.Exception e)
                         {
-                            throw new ResponseException("X100143", "Chyba: { 0 }");
+                            throw new ResponseException("X100143", "Chyba: " + e.Message);
                         }
                         break;
                 }
@@ -199,7 +199,7 @@ namespace telroVo
             attr.InnerText = "base";
             xmlEl.Attributes.Append(attr);
             // Local time with its offset, for example 2024-03-01T10:15:00+01:00.
-            xmlEl.InnerXml = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzz");
+            xmlEl.InnerXml = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzz", System.Globalization.CultureInfo.InvariantCulture);
             XmlElement xmlAppInfo;
             if (xmldoc.GetElementsByTagName("AppInfo", _TelretiaNamespace).Count > 0)
             {
@@ -289,13 +289,12 @@ namespace telroVo
                                     XmlNode CertIss;
                                     try
                                     {
-                                        // The issuer's O= value is cut up to the next comma, so an
-                                        // O last in the string with no comma after it ends up as
-                                        // #NEDEF through the catch.
+                                        // The issuer's O= value is cut up to the next comma, or
+                                        // taken to the end when O is last.
                                         int i = cert.Issuer.IndexOf("O=");
                                         if (i < 0) { i = cert.Issuer.IndexOf("O ="); }
                                         string h = cert.Issuer.Remove(0, i);
-                                        h = h.Substring(0, h.IndexOf(","));
+                                        if (h.IndexOf(",") > -1) h = h.Substring(0, h.IndexOf(","));
                                         h = h.Replace("O =", "").Replace("O=", "").Replace("\"", "");
                                         CertIss = xmldoc.CreateTextNode(h);
                                     }
@@ -327,9 +326,9 @@ namespace telroVo
                                             if (i > -1)
                                             {
                                                 string h = cert.Subject.Remove(0, i);
-                                                // Needs a comma after E=; without one the catch
-                                                // below stores #NEDEF.
-                                                h = h.Substring(0, h.IndexOf(","));
+                                                // Cut up to the next comma, or taken to the end
+                                                // when E is last.
+                                                if (h.IndexOf(",") > -1) h = h.Substring(0, h.IndexOf(","));
                                                 h = h.Replace("E =", "").Replace("E=", "").Replace("\"", "");
                                                 CertEm = xmldoc.CreateTextNode(h);
                                             }
@@ -366,9 +365,8 @@ namespace telroVo
         {
             try
             {
-                // Removing a node while enumerating ChildNodes throws; the empty catch then skips
-                // the rest, including the reparse.
-                foreach (XmlNode xn in xmldoc.ChildNodes)
+                // A copy of ChildNodes is enumerated, so removing a node does not end the loop.
+                foreach (XmlNode xn in xmldoc.ChildNodes.Cast<XmlNode>().ToList())
                 {
                     if (xn.NodeType == XmlNodeType.XmlDeclaration || xn.NodeType == XmlNodeType.ProcessingInstruction)
                     {
@@ -433,10 +431,10 @@ namespace telroVo
                              Guid.NewGuid().ToString() +
                              "</prop:identity>" +
                              "<prop:sentAt>" +
-                             DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss") +
+                             DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss", System.Globalization.CultureInfo.InvariantCulture) +
                              "</prop:sentAt>"+
                              "<prop:expiresAt>" +
-                             DateTime.Now.AddMinutes(5).ToString("yyyy-MM-ddTHH:mm:ss") +
+                             DateTime.Now.AddMinutes(5).ToString("yyyy-MM-ddTHH:mm:ss", System.Globalization.CultureInfo.InvariantCulture) +
                              "</prop:expiresAt>" +
                              "<prop:topic>topic</prop:topic>"+
                              "</prop:properties>" +
@@ -448,7 +446,7 @@ namespace telroVo
                              "<srv:address>POK</srv:address>" +
                              "</srv:sendTo>" +
                              "<srv:sendBy>" +
-                             DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss") +
+                             DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss", System.Globalization.CultureInfo.InvariantCulture) +
                              "</srv:sendBy>" +
                              "</srv:commitmentReceiptRequest>" +
                              "</srv:services>";

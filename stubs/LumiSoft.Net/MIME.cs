@@ -29,7 +29,8 @@ namespace LumiSoft.Net.MIME
         public MIME_h_ContentType ContentType { get; private set; }
 
         /// <summary>
-        /// The entity as it stood in the message: headers, blank line and body, with CRLF line ends.
+        /// The entity as it stood in the message: headers, blank line and body, with CRLF line ends; each
+        /// byte is one character (ISO-8859-1).
         /// </summary>
         public override string ToString()
         {
@@ -38,7 +39,7 @@ namespace LumiSoft.Net.MIME
             using (MemoryStream ms = new MemoryStream())
             {
                 _Entity.WriteTo(options, ms);
-                return Encoding.ASCII.GetString(ms.ToArray());
+                return Encoding.GetEncoding(28591).GetString(ms.ToArray());
             }
         }
     }

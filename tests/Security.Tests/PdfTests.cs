@@ -1,9 +1,16 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Text;
 using System.Security.Cryptography.X509Certificates;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
 using Norvatec.Crypto;
+using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.Pkcs;
+using Org.BouncyCastle.Cms;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Utilities.Encoders;
 using Xunit;
 
 namespace Security.Tests
@@ -57,6 +64,38 @@ namespace Security.Tests
             Assert.NotNull(si.SignTime);
             Assert.Equal(QTimestampState.NotTimeStamped, si.QTSState);
             Assert.NotNull(si.CertState);
+            // the short constructors sign with SHA-256
+            Assert.Equal("2.16.840.1.101.3.4.2.1", Assert.Single(Contents(signed).Item1.GetSignerInfos().GetSigners()).DigestAlgOid);
+        }
+
+        /// <summary>The signature in /Contents, with where its hex stands in the file.</summary>
+        private static Tuple<CmsSignedData, int, int> Contents(byte[] pdf)
+        {
+            string text = Encoding.GetEncoding(28591).GetString(pdf);
+            int start = text.IndexOf("/Contents <") + "/Contents <".Length;
+            int end = text.IndexOf('>', start);
+            return Tuple.Create(new CmsSignedData(new MemoryStream(Hex.Decode(text.Substring(start, end - start)))), start, end);
+        }
+
+        [Fact]
+        public void SignatureTimestampWithoutAuthorityCertificate()
+        {
+            // the stand-in's token is replaced by one without certificates
+            byte[] signed = Sign(MakePdf(false), PdfSignatureSubFilter.ADBE_PKCS7_DETACHED, StandIns.TsaUrl);
+            Tuple<CmsSignedData, int, int> contents = Contents(signed);
+            CmsSignedData cms = contents.Item1;
+            SignerInformation signer = cms.GetSignerInfos().GetSigners().First();
+            Org.BouncyCastle.Tsp.TimeStampToken token = TestCerts.Timestamp(DigestUtilities.CalculateDigest("SHA-256", signer.GetSignature()));
+            Org.BouncyCastle.Asn1.Cms.AttributeTable unsigned = new Org.BouncyCastle.Asn1.Cms.AttributeTable(new Asn1EncodableVector(
+                new Org.BouncyCastle.Asn1.Cms.Attribute(PkcsObjectIdentifiers.IdAASignatureTimeStampToken, new DerSet(Asn1Object.FromByteArray(token.GetEncoded())))));
+            cms = CmsSignedData.ReplaceSigners(cms, new SignerInformationStore(SignerInformation.ReplaceUnsignedAttributes(signer, unsigned)));
+            string hex = Hex.ToHexString(cms.GetEncoded()).PadRight(contents.Item3 - contents.Item2, '0');
+            Array.Copy(Encoding.ASCII.GetBytes(hex), 0, signed, contents.Item2, hex.Length);
+
+            SignatureInfo si = Assert.Single(PdfVerify.VerifyPdfSignature(signed).SignatureInfos);
+            Assert.True(si.SignatureOK);
+            Assert.Equal(QTimestampState.Success, si.QTSState);
+            Assert.Null(si.QTSCertState);
         }
 
         [Fact]

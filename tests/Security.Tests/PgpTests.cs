@@ -29,8 +29,8 @@ namespace Security.Tests
             return ringGen.GenerateSecretKeyRing();
         }
 
-        /// <summary>Signed (one-pass), compressed and encrypted for the recipient.</summary>
-        private static byte[] Pack(PgpSecretKeyRing signer, PgpSecretKeyRing recipient)
+        /// <summary>Signed (with a one-pass signature unless told not to), compressed and encrypted for the recipient.</summary>
+        private static byte[] Pack(PgpSecretKeyRing signer, PgpSecretKeyRing recipient, bool onePass = true)
         {
             MemoryStream output = new MemoryStream();
             PgpEncryptedDataGenerator enc = new PgpEncryptedDataGenerator(SymmetricKeyAlgorithmTag.Aes256, true, new SecureRandom());
@@ -42,7 +42,8 @@ namespace Security.Tests
                 {
                     PgpSignatureGenerator sig = new PgpSignatureGenerator(PublicKeyAlgorithmTag.RsaGeneral, HashAlgorithmTag.Sha256);
                     sig.InitSign(PgpSignature.BinaryDocument, signer.GetSecretKey().ExtractPrivateKey("heslo".ToCharArray()));
-                    sig.GenerateOnePassVersion(false).Encode(compOut);
+                    if (onePass)
+                        sig.GenerateOnePassVersion(false).Encode(compOut);
                     PgpLiteralDataGenerator lit = new PgpLiteralDataGenerator();
                     using (Stream litOut = lit.Open(compOut, PgpLiteralData.Binary, "data", Data.Length, DateTime.UtcNow))
                     {
@@ -85,6 +86,7 @@ namespace Security.Tests
             byte[] packed = Pack(signer, recipient);
 
             Assert.Throws<PGPHelper.PgpKeyExpiredException>(() => PGPHelper.UnpackData(packed, Public(signer), recipient.GetEncoded(), "heslo"));
+            Assert.Throws<PGPHelper.PgpKeyExpiredException>(() => PGPHelper.UnpackData(Pack(signer, recipient, false), Public(signer), recipient.GetEncoded(), "heslo"));
             PGPHelper.AllowExpiredPublicKey = true;
             try
             {

@@ -1,10 +1,20 @@
 using System;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Norvatec.Crypto;
+using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.Cms;
+using Org.BouncyCastle.Cms;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Utilities.Collections;
 using Xunit;
+using ContentInfo = System.Security.Cryptography.Pkcs.ContentInfo;
 
 namespace Security.Tests
 {
@@ -40,6 +50,36 @@ namespace Security.Tests
             signed[i] ^= 1;
             Exception ex = Assert.Throws<Exception>(() => PKCSHelper.UnpackSignedData(signed, PKCSHelper.VerificationMode.SignatureOnly));
             Assert.Contains("Selhalo ověření podpisu", ex.Message);
+
+            // signed data with no signer at all is no verified content
+            byte[] unsigned = new CmsSignedDataGenerator().Generate(new CmsProcessableByteArray(Data), true).GetEncoded();
+            ex = Assert.Throws<Exception>(() => PKCSHelper.UnpackSignedData(unsigned, PKCSHelper.VerificationMode.SignatureOnly));
+            Assert.Contains("Selhalo ověření podpisu", ex.Message);
+        }
+
+        [Fact]
+        public void FailedCounterSignatureTimeIsNotUsedForCertificate()
+        {
+            Org.BouncyCastle.X509.X509Certificate cert = DotNetUtilities.FromX509Certificate(TestCerts.Signer);
+            CmsSignedDataGenerator gen = new CmsSignedDataGenerator();
+            gen.AddSigner(DotNetUtilities.GetKeyPair(TestCerts.Signer.PrivateKey).Private, cert, CmsSignedGenerator.DigestSha256);
+            gen.AddCertificates(CollectionUtilities.CreateStore(new[] { cert }));
+            CmsSignedData signed = gen.Generate(new CmsProcessableByteArray(Data), true);
+            SignerInformation signer = signed.GetSignerInfos().GetSigners().First();
+
+            // a counter-signature in the signer's name made with another key, claiming a time before the certificate
+            RsaKeyPairGenerator keyGen = new RsaKeyPairGenerator();
+            keyGen.Init(new RsaKeyGenerationParameters(BigInteger.ValueOf(0x10001), new SecureRandom(), 1024, 12));
+            CmsSignedDataGenerator counterGen = new CmsSignedDataGenerator();
+            counterGen.AddSigner(keyGen.GenerateKeyPair().Private, cert, CmsSignedGenerator.DigestSha256,
+                new AttributeTable(new Asn1EncodableVector(new Org.BouncyCastle.Asn1.Cms.Attribute(CmsAttributes.SigningTime, new DerSet(new Time(DateTime.UtcNow.AddDays(-10)))))), null);
+            signer = SignerInformation.AddCounterSigners(signer, counterGen.GenerateCounterSigners(signer));
+            byte[] data = CmsSignedData.ReplaceSigners(signed, new SignerInformationStore(signer)).GetEncoded();
+
+            SignatureInfo info = PKCSHelper.VerifySignedData(data).SignatureInfos[0];
+            Assert.True(info.SignatureOK);
+            Assert.Equal(QTimestampState.Fail, info.QTSState);
+            Assert.NotEqual(CertValidationState.NotTimeValid, info.CertState.State);
         }
 
         [Fact]

@@ -1,5 +1,7 @@
 using System;
+using System.Globalization;
 using System.Security.Cryptography.X509Certificates;
+using System.Threading;
 using System.Xml;
 using Norvatec.Crypto.SoapSec;
 using Xunit;
@@ -55,6 +57,23 @@ namespace Security.Tests
             Assert.Equal(TestCerts.Signer.Thumbprint, cert.Thumbprint);
             // Action, To, Timestamp, token and Body are signed
             Assert.Equal(5, doc.GetElementsByTagName("Reference", "http://www.w3.org/2000/09/xmldsig#").Count);
+        }
+
+        [Fact]
+        public void TimestampIsGregorianInAnyCulture()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("th-TH");
+            try
+            {
+                XmlDocument doc = Signed(Soap11);
+                string created = doc.GetElementsByTagName("Created", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd")[0].InnerText;
+                Assert.Equal(DateTime.UtcNow.Year, DateTime.ParseExact(created, "yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture).Year);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]

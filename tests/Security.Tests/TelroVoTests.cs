@@ -1,8 +1,11 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml;
@@ -91,6 +94,32 @@ namespace Security.Tests
             XmlElement request = Load(r.resp).DocumentElement;
             Assert.Equal(new[] { "UIDkey", "TimeStamp", "AppInfo", "Query" },
                          new[] { request.ChildNodes[0].LocalName, request.ChildNodes[1].LocalName, request.ChildNodes[2].LocalName, request.ChildNodes[3].LocalName });
+        }
+
+        [Fact]
+        public void TimeStampIsGregorianInAnyCulture()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("th-TH");
+            try
+            {
+                Response r = Send("", Query, "NO", (int)AppendIAA.EXTENDED, null);
+                string time = Load(r.resp).GetElementsByTagName("TimeStamp", Ns)[0].InnerText;
+                Assert.StartsWith(DateTime.Now.Year + "-", time);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
+        public void AdditionalParamsDictionarySetsConfiguration()
+        {
+            CommunicateConfiguration conf = new CommunicateConfiguration();
+            conf.AdditionalParamsAsDictionary = new Dictionary<string, string> { { "soapAction", "urn:dotaz" }, { "AppendTimeStamp", "true" }, { "DoNotShowXmlTxt", "true" } };
+            Assert.Equal("urn:dotaz", conf.AdditionalParams.SOAPAction);
+            Assert.True(conf.AdditionalParams.AppendTimeStamp);
         }
 
         [Fact]

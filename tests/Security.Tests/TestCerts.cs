@@ -12,6 +12,7 @@ using Org.BouncyCastle.Crypto.Operators;
 using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Tsp;
 using Org.BouncyCastle.X509;
 
 namespace Security.Tests
@@ -63,6 +64,18 @@ namespace Security.Tests
                 extensions(gen);
             Org.BouncyCastle.X509.X509Certificate cert = gen.Generate(new Asn1SignatureFactory("SHA256WithRSA", kp.Private));
             return ToPfx(cert, kp.Private);
+        }
+
+        /// <summary>
+        /// An RFC 3161 token over a SHA-256 digest, as an authority gives it when no certificate is
+        /// asked for and it names no TSA.
+        /// </summary>
+        public static TimeStampToken Timestamp(byte[] digest)
+        {
+            X509Certificate2 tsa = Create("CN=Test TSA", gen => gen.AddExtension(X509Extensions.ExtendedKeyUsage, true, new ExtendedKeyUsage(KeyPurposeID.id_kp_timeStamping)));
+            TimeStampTokenGenerator tokenGen = new TimeStampTokenGenerator(DotNetUtilities.GetKeyPair(tsa.PrivateKey).Private,
+                DotNetUtilities.FromX509Certificate(tsa), TspAlgorithms.Sha256, "1.2.3.4.1");
+            return tokenGen.Generate(new TimeStampRequestGenerator().Generate(TspAlgorithms.Sha256, digest), BigInteger.One, DateTime.UtcNow);
         }
 
         /// <summary>A PFX that Mono reads (DER, 3DES and a SHA-1 MAC).</summary>

@@ -27,6 +27,11 @@ namespace Security.Tests
             byte[] digest = SHA256.Create().ComputeHash(new byte[] { 1, 2, 3 });
             Assert.Equal(digest, TspRequest.ParseTimestamp(Convert.ToBase64String(
                 new TspRequest(null, StandIns.TsaUrl).GetDigitalTimestamp(digest, "2.16.840.1.101.3.4.2.1"))).Hash);
+
+            // a token that names no TSA
+            TspRequest.TSInfo noTsa = TspRequest.ParseTimestamp(TestCerts.Timestamp(digest).GetEncoded());
+            Assert.Null(noTsa.TsaInfo);
+            Assert.Equal("Test TSA", noTsa.SignerIdIssuer.CN);
         }
 
         [Fact]

@@ -182,7 +182,7 @@ namespace Norvatec.Crypto
          // Accreditation is taken to be the same as issuance by an accepted authority; no separate
          // list is kept.
          response.IsAccreditedAuthority = response.IsIssuedByTrustedAuthority;
-         response.IsTrustedTimestampAuthority = chain.CertIsTrustedTimestampAuthority();
+         response.IsTrustedTimestampAuthority = !CertChainIsBroken(chain) && chain.CertIsTrustedTimestampAuthority();
          return response;
       }
 

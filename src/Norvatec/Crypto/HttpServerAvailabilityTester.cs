@@ -102,8 +102,9 @@ namespace Norvatec.Crypto
                         }
 
                         System.Net.HttpWebResponse resp = (System.Net.HttpWebResponse)req.GetResponse();
+                        HttpStatusCode status = resp.StatusCode;
                         resp.Close();
-                        if (_AcceptedHttpCodes.Contains(resp.StatusCode))
+                        if (_AcceptedHttpCodes.Contains(status))
                         {
                             _WorkingProfile = p;
                             return;
@@ -113,8 +114,9 @@ namespace Norvatec.Crypto
                     {
                         if (ex.Response != null)
                         {
+                            HttpStatusCode status = ((HttpWebResponse)ex.Response).StatusCode;
                             ex.Response.Close();
-                            if (_AcceptedHttpCodes.Contains(((HttpWebResponse)ex.Response).StatusCode))
+                            if (_AcceptedHttpCodes.Contains(status))
                             {
                                 _WorkingProfile = p;
                                 return;

@@ -213,6 +213,27 @@ namespace Norvatec.Crypto
               "signatureKeyRing");
           }
 
+          if (publicKey != null && publicKey.GetValidSeconds() != 0)
+          {
+            DateTime expiration = publicKey.CreationTime.AddSeconds(publicKey.GetValidSeconds());
+            if (expiration < DateTime.UtcNow)
+            {
+              if (!PGPHelper.AllowExpiredPublicKey)
+              {
+                throw new PgpKeyExpiredException(
+                  "Can't use the public key to verify the message signature. The key has expired at " + expiration);
+              }
+              else
+              {
+                log.Error("Public key should not be used to verify the message signature. The key has expired at " + expiration);
+              }
+            }
+            else if (expiration.AddDays(-30) < DateTime.UtcNow)
+            {
+              log.Warn("Public key used to verify the message signature is about to expire at " + expiration);
+            }
+          }
+
           sig.InitVerify(publicKey);
           sig.Update(rawData);
 
@@ -239,27 +260,6 @@ namespace Norvatec.Crypto
             PgpOnePassSignature op = ops[i];
 
             PgpPublicKey publicKey = sigKeyRing.GetPublicKey(op.KeyId);
-
-            if (publicKey != null && publicKey.GetValidSeconds() != 0)
-            {
-              DateTime expiration = publicKey.CreationTime.AddSeconds(publicKey.GetValidSeconds());
-              if (expiration < DateTime.UtcNow)
-              {
-                if (!PGPHelper.AllowExpiredPublicKey)
-                {
-                  throw new PgpKeyExpiredException(
-                    "Can't use the public key to verify the message signature. The key has expired at " + expiration);
-                }
-                else
-                {
-                  log.Error("Public key should not be used to verify the message signature. The key has expired at " + expiration);
-                }
-              }
-              else if (expiration.AddDays(-30) < DateTime.UtcNow)
-              {
-                log.Warn("Public key used to verify the message signature is about to expire at " + expiration);
-              }
-            }
 
 
             if (publicKey == null)

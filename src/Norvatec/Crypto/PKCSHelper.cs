@@ -63,6 +63,11 @@ namespace Norvatec.Crypto
               }
             }
           }
+
+          if (response.SignatureInfos.Count == 0)
+          {
+            throw new Exception("Selhalo ověření podpisu");
+          }
         }
 
         return Org.BouncyCastle.Utilities.IO.Streams.ReadAll(((CmsReadable)signedData.SignedContent).GetInputStream());
@@ -182,9 +187,9 @@ namespace Norvatec.Crypto
           X509Certificate2 cert2 = new X509Certificate2(cert.GetEncoded());
           sigInfo.CertState = CertValidator.Validate(
                 cert2, 
-                // pouziva se QTSTime, protoze to je presny cas podepsani,
-                // pokud existuje tak pak signingTime, jinak prida se aktualni cas
-                sigInfo.QTSTime.HasValue ? sigInfo.QTSTime.Value :
+                // pouziva se QTSTime overeneho protipodpisu, protoze to je presny cas podepsani,
+                // jinak signingTime, pokud existuje, jinak aktualni cas
+                sigInfo.QTSTime.HasValue && sigInfo.QTSState == QTimestampState.Success ? sigInfo.QTSTime.Value :
                   sigInfo.SignTime.HasValue ? sigInfo.SignTime.Value : DateTime.Now, 
                 true
               );

@@ -150,11 +150,11 @@ namespace Norvatec.Crypto
         }
 
         /// <summary>
-        /// Initializes a PDF signer using the given store and SHA1 hashing function.
+        /// Initializes a PDF signer using the given store and SHA256 hashing function.
         /// </summary>
         /// <param name="certSn">Alias/serial number of certificate to sign the PDF. May be null to set later.</param>
         public PdfSigner(StoreLocation certStore, string certSn) :
-            this(certStore, certSn, null, null, null, null, SigHashAlgorithm.SHA1) { }
+            this(certStore, certSn, null, null, null, null, SigHashAlgorithm.SHA256) { }
 
         /// <summary>
         /// Initializes a PDF signer using the given store and hash algorithm.
@@ -178,14 +178,14 @@ namespace Norvatec.Crypto
         }
 
         /// <summary>
-        /// Initializes a PDF signer using the given store and SHA1 hashing function.
+        /// Initializes a PDF signer using the given store and SHA256 hashing function.
         /// </summary>
         /// <param name="certSn">Alias/serial number of certificate to sign the PDF. May be null to set later.</param>
         /// <param name="timestampUrl">URL for a RFC3161-compliant Time Stamping Authority. May be null if no timestamp wanted.</param>
         /// <param name="timestampLogin">Login for the Timestamp Server. May be null.</param>
         /// <param name="timestampPwd">Password for the Timestamp Server. May be null.</param>
         public PdfSigner(StoreLocation certStore, string certSn, string timestampUrl, string timestampLogin, string timestampPwd) :
-            this(certStore, certSn, timestampUrl, timestampLogin, timestampPwd, null, SigHashAlgorithm.SHA1) { }
+            this(certStore, certSn, timestampUrl, timestampLogin, timestampPwd, null, SigHashAlgorithm.SHA256) { }
 
         /// <summary>
         /// Initializes a PDF signer.
@@ -213,7 +213,7 @@ namespace Norvatec.Crypto
         }
 
         /// <summary>
-        /// Initializes a PDF signer using StoreLocation.CurrentUser and SHA1 hashing function.
+        /// Initializes a PDF signer using StoreLocation.CurrentUser and SHA256 hashing function.
         /// </summary>
         /// <param name="certSn">Alias/serial number of certificate to sign the PDF. May be null to set later.</param>
         /// <param name="timestampUrl">URL for a RFC3161-compliant Time Stamping Authority. May be null if no timestamp wanted.</param>
@@ -223,7 +223,7 @@ namespace Norvatec.Crypto
             this(certSn, timestampUrl, timestampLogin, timestampPwd, null) { }
 
         /// <summary>
-        /// Initializes a PDF signer using StoreLocation.CurrentUser and SHA1 hashing function.
+        /// Initializes a PDF signer using StoreLocation.CurrentUser and SHA256 hashing function.
         /// </summary>
         /// <param name="certSn">Alias/serial number of certificate to sign the PDF. May be null to set later.</param>
         /// <param name="timestampUrl">URL for a RFC3161-compliant Time Stamping Authority. May be null if no timestamp wanted.</param>
@@ -231,7 +231,7 @@ namespace Norvatec.Crypto
         /// <param name="timestampPwd">Password for the Timestamp Server. May be null.</param>
         /// <param name="timestampCertSn">Alias/serial number of a certificate used to sign the timestamp itself.</param>
         public PdfSigner(string certSn, string timestampUrl, string timestampLogin, string timestampPwd, string timestampCertSn) :
-                        this(StoreLocation.CurrentUser, certSn, timestampUrl, timestampLogin, timestampPwd, timestampCertSn, SigHashAlgorithm.SHA1)
+                        this(StoreLocation.CurrentUser, certSn, timestampUrl, timestampLogin, timestampPwd, timestampCertSn, SigHashAlgorithm.SHA256)
         { }
 
         /// <summary>
@@ -489,7 +489,7 @@ namespace Norvatec.Crypto
             // change the document; mustAppend tells it that the output will be written
             // incrementally.
             if(PreSignAction != null)
-                PreSignAction(this, reader, dontAppend);
+                PreSignAction(this, reader, dontAppend || forceAppend);
 
             // Append mode is used when the document demands it or the caller forces it; otherwise
             // the whole file is rewritten and earlier revisions are not preserved.

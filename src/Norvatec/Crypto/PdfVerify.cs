@@ -162,11 +162,15 @@ namespace Norvatec.Crypto
 
 
           Org.BouncyCastle.X509.X509Certificate tsCert =
-              tsToken.GetCertificates().EnumerateMatches(tsToken.SignerID).First();
+              tsToken.GetCertificates().EnumerateMatches(tsToken.SignerID).FirstOrDefault();
 
-          X509Certificate2 tsCert2 = new X509Certificate2(tsCert.GetEncoded());
+          // A token that does not embed the authority's certificate leaves QTSCertState empty.
+          if (tsCert != null)
+          {
+            X509Certificate2 tsCert2 = new X509Certificate2(tsCert.GetEncoded());
 
-          sigInfo.QTSCertState = CertValidator.Validate(tsCert2, sigInfo.QTSTime.Value, true);
+            sigInfo.QTSCertState = CertValidator.Validate(tsCert2, sigInfo.QTSTime.Value, true);
+          }
 
 
           sigInfo.QTSIssuer = tsToken.SignerID.Issuer.ToString();
@@ -175,7 +179,7 @@ namespace Norvatec.Crypto
           {
             sigInfo.QTSAuthority = tsToken.TimeStampInfo.Tsa.Name.ToString();
           }
-          else if (tsCert.SubjectDN != null)
+          else if (tsCert != null && tsCert.SubjectDN != null)
           {
             // certficate subject
             sigInfo.QTSAuthority = tsCert.SubjectDN.ToString();

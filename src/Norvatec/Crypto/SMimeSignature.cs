@@ -58,7 +58,7 @@ namespace Norvatec.Crypto
           return new VerifySignatureResponse { IsSigned = false, IsValidFormat = false };
         }
 
-        return PKCSHelper.VerifyDetachedSignature(Encoding.ASCII.GetBytes(contentEntity.ToString()), signature.Data);
+        return PKCSHelper.VerifyDetachedSignature(Encoding.GetEncoding(28591).GetBytes(contentEntity.ToString()), signature.Data);
       }
 
       #endregion

@@ -356,7 +356,7 @@ namespace Norvatec.Crypto
             {
                 GenTime = new DateTime(tToken.TimeStampInfo.GenTime.Ticks, DateTimeKind.Utc),
                 SignerIdIssuer = SubjInfo.FromAsn1Object(tToken.SignerID.Issuer.ToAsn1Object()),
-                TsaInfo = SubjInfo.FromAsn1Object(tToken.TimeStampInfo.Tsa.Name.ToAsn1Object()),
+                TsaInfo = tToken.TimeStampInfo.Tsa == null ? null : SubjInfo.FromAsn1Object(tToken.TimeStampInfo.Tsa.Name.ToAsn1Object()),
                 Hash = tToken.TimeStampInfo.TstInfo.MessageImprint.GetHashedMessage()
             };
         }

@@ -5,6 +5,7 @@ using System.Xml;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Xml;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace Norvatec.Crypto.SoapSec
 {
@@ -397,7 +398,7 @@ namespace Norvatec.Crypto.SoapSec
             XmlElement timestamp = soapDom.CreateElement("wsu:Timestamp", ns.LookupNamespace("wsu"));
             DateTime createDate = DateTime.UtcNow;
             XmlElement created = soapDom.CreateElement("wsu:Created", ns.LookupNamespace("wsu"));
-            created.InnerText = createDate.ToString(TIMESTAMP_DATE_FORMAT);
+            created.InnerText = createDate.ToString(TIMESTAMP_DATE_FORMAT, CultureInfo.InvariantCulture);
             timestamp.AppendChild(created);
             // With TtlInSeconds 300 and Created at 12:00:00Z, Expires becomes 12:05:00Z. The
             // format has whole-second precision, and UtcNow keeps the 'Z' suffix accurate.
@@ -405,7 +406,7 @@ namespace Norvatec.Crypto.SoapSec
             {
                 DateTime expiryDate = createDate.AddSeconds(TtlInSeconds);
                 XmlElement expires = soapDom.CreateElement("wsu:Expires", ns.LookupNamespace("wsu"));
-                expires.InnerText = expiryDate.ToString(TIMESTAMP_DATE_FORMAT);
+                expires.InnerText = expiryDate.ToString(TIMESTAMP_DATE_FORMAT, CultureInfo.InvariantCulture);
                 timestamp.AppendChild(expires);
             }
             return timestamp;
