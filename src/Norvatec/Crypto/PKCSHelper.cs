@@ -386,9 +386,9 @@ namespace Norvatec.Crypto
         if (verifyCert)
         {
           sigInfo.CertState = CertValidator.Validate(signer.Certificate, 
-                // pouziva se QTSTime, protoze to je presny podepisovaci cas,
-                // pokud existuje tak pak signingTime, jinak prida se aktualni cas
-                sigInfo.QTSTime.HasValue ? sigInfo.QTSTime.Value :
+                // pouziva se QTSTime overeneho protipodpisu, protoze to je presny podepisovaci cas,
+                // jinak signingTime, pokud existuje, jinak aktualni cas
+                sigInfo.QTSTime.HasValue && sigInfo.QTSState == QTimestampState.Success ? sigInfo.QTSTime.Value :
                   sigInfo.SignTime.HasValue ? sigInfo.SignTime.Value : DateTime.Now, 
                 true
               );
