@@ -85,7 +85,7 @@ namespace Norvatec.Crypto
                                 cert = CertStoreHelper.GetCertFromUserStore(prof[3]);
                             }
                             if (cert != null)
-                                req.ClientCertificates.Add((X509Certificate)cert);
+                                req.ClientCertificates.Add(cert);
                         }
 
                         if (prof[1] != null)

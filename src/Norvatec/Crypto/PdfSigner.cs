@@ -534,7 +534,7 @@ namespace Norvatec.Crypto
                         IList<string> names = a.GetBlankSignatureNames();
                         if(names.Count > 0)
                         {
-                            sap.SetVisibleSignature((string)names[0]);
+                            sap.SetVisibleSignature(names[0]);
                             fieldUsed = true;
                         }
                     }
@@ -545,8 +545,8 @@ namespace Norvatec.Crypto
                     {
                         foreach(KeyValuePair<string, XmlNode> entry in a.Xfa.TemplateSom.Name2Node)
                         {
-                            string key = entry.Key as string;
-                            XmlNode val = entry.Value as XmlNode;
+                            string key = entry.Key;
+                            XmlNode val = entry.Value;
                             XmlNode uiSigNode = val.SelectSingleNode("./*[local-name()='ui']/*[local-name()='signature']");
                             if(uiSigNode != null && !a.Fields.ContainsKey(key))
                             {

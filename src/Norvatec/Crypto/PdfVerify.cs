@@ -59,7 +59,7 @@ namespace Norvatec.Crypto
 
       for (int k = 0; k < names.Count; ++k)
       {
-        string name = (string)names[k];
+        string name = names[k];
         PdfPkcs7 pk = af.VerifySignature(name);
         PdfDictionary sigDict = af.GetSignatureDictionary(name);
         PdfObject subFilter = sigDict.Get(PdfName.Subfilter);

@@ -114,7 +114,7 @@ namespace Norvatec.Crypto.SoapSec
 
                     break;
                 }
-                pos = new IntPtr(((IntPtr)pos).ToInt64() + Marshal.SizeOf(typeof(CERT_EXTENSION)));
+                pos = new IntPtr(pos.ToInt64() + Marshal.SizeOf(typeof(CERT_EXTENSION)));
             }
             GC.KeepAlive(this);
             return retVal;
