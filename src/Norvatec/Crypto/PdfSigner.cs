@@ -1024,7 +1024,7 @@ namespace Norvatec.Crypto
                     }
                     if(marginNode.Attributes["bottomInset"] != null)
                     {
-                        float b = ConvertSizeToPT(marginNode.Attributes["bottomInset"].InnerText); ;
+                        float b = ConvertSizeToPT(marginNode.Attributes["bottomInset"].InnerText);
                         rectHeight -= b;
                     }
                 }

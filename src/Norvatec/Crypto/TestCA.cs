@@ -36,8 +36,7 @@ namespace Norvatec.Crypto
             certGen.SetNotAfter(validTo);
             certGen.SetSubjectDN(_DnX509);
             certGen.SetPublicKey(kp.Public);
-            Org.BouncyCastle.X509.X509Certificate cert = certGen.Generate (new Asn1SignatureFactory("SHA1WithRSA", kp.Private, new SecureRandom()));
-            _BcCert = cert;
+            _BcCert = certGen.Generate (new Asn1SignatureFactory("SHA1WithRSA", kp.Private, new SecureRandom()));
         }
         
         public X509Certificate2 Cert { get {

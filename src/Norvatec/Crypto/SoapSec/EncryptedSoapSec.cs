@@ -12,7 +12,7 @@ namespace Norvatec.Crypto.SoapSec
     {
         public EncryptedSoapSec()
         {
-            MustUnderstand = IncludeOptions.Action | IncludeOptions.To; ;
+            MustUnderstand = IncludeOptions.Action | IncludeOptions.To;
             WSAddressingVersion = WSAddressingVersion.WSAddressing200408;
         }
 
@@ -78,8 +78,7 @@ namespace Norvatec.Crypto.SoapSec
             if (body == null)
                 throw new ArgumentException("soapDom doesn't contain soap:Body");
 
-            string prefixInSoapMsg = PREFIX_ELEMENT_ID;
-            string bodyID = prefixInSoapMsg + Guid.NewGuid().ToString();
+            string bodyID = PREFIX_ELEMENT_ID + Guid.NewGuid().ToString();
             referencedNodes.Add(bodyID);
             XmlAttribute bIdAttrib = soapDom.CreateAttribute("wsu", "Id", ns.LookupNamespace("wsu"));
             bIdAttrib.InnerText = bodyID;
@@ -116,8 +115,7 @@ namespace Norvatec.Crypto.SoapSec
                 encryptedData.Type = EncryptedXml.XmlEncElementContentUrl;
 
                 // add id to encrypted data
-                string prefixInSoapMsg = PREFIX_ELEMENT_ID;
-                string encryptedDataID = prefixInSoapMsg + Guid.NewGuid().ToString();
+                string encryptedDataID = PREFIX_ELEMENT_ID + Guid.NewGuid().ToString();
                 encryptedData.Id = encryptedDataID;
                 encryptedData.EncryptionMethod = new EncryptionMethod("http://www.w3.org/2001/04/xmlenc#tripledes-cbc");
 

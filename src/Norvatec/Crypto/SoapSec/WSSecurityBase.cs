@@ -237,11 +237,10 @@ namespace Norvatec.Crypto.SoapSec
             }
             #endregion
             #region WSU:ID FOR SOAP ELEMENTS
-            Guid ID;
             // A fresh GUID makes the Body ID unique for each call, for example "Id-" followed by a
             // 36-character GUID. The same string must appear in signedElementIDs and in the wsu:Id
             // attribute, so that the "#Id-…" reference resolves.
-            string bodyWsuId = PREFIX_ELEMENT_ID + (ID = System.Guid.NewGuid()).ToString();
+            string bodyWsuId = PREFIX_ELEMENT_ID + Guid.NewGuid().ToString();
             signedElementIDs.Add(bodyWsuId);
             _AppendWsuIdAttribute(body, ns.LookupNamespace("wsu"), bodyWsuId );
             #endregion
