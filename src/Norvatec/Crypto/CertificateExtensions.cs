@@ -52,8 +52,7 @@ namespace Norvatec.Crypto
                 {
                     foreach (var ekuO in eKeyUsageExtension.EnhancedKeyUsages)
                     {
-                        // This is the id-kp-timeStamping purpose from RFC 3161.
-                        if (ekuO.Value == "1.3.6.1.5.5.7.3.8")
+                        if (ekuO.Value == KeyPurposeID.id_kp_timeStamping.Id)
                         {
                             criticalTimeStampUsage = true;
                             break;
@@ -106,9 +105,7 @@ namespace Norvatec.Crypto
         /// </summary>
         public static List<string> GetAlternativeDnsNames(this X509Certificate2 cert)
         {
-            // Context tag 2 of GeneralName is dNSName.
-            const int nameTag = 2;
-            return GetAlternativeNames(cert, nameTag);
+            return GetAlternativeNames(cert, GeneralName.DnsName);
         }
 
         /// <summary>
@@ -116,9 +113,7 @@ namespace Norvatec.Crypto
         /// </summary>
         public static List<string> GetAlternativeRfc822Names(this X509Certificate2 cert)
         {
-            // Context tag 1 of GeneralName is rfc822Name, the e-mail address form.
-            const int nameTag = 1;
-            return GetAlternativeNames(cert, nameTag);
+            return GetAlternativeNames(cert, GeneralName.Rfc822Name);
         }
 
         /// <summary>

@@ -478,11 +478,11 @@ namespace Norvatec.Crypto
             if(reader.AcroForm != null)
             {
                 PdfObject sigFlags = reader.AcroForm.Get(PdfName.Sigflags);
-                // Bit value 2 of the AcroForm SigFlags entry marks the document as append-only, so
+                // The SigFlags bit SIGNATURE_APPEND_ONLY marks the document as append-only, so
                 // an existing signature would be invalidated by a full rewrite; the stamper is
                 // then forced into incremental append mode.
                 if(sigFlags != null && sigFlags is PdfNumber)
-                    dontAppend = (((PdfNumber)sigFlags).IntValue & 2) == 2;
+                    dontAppend = (((PdfNumber)sigFlags).IntValue & PdfWriter.SIGNATURE_APPEND_ONLY) == PdfWriter.SIGNATURE_APPEND_ONLY;
             }
 
             // The callback receives the reader before the stamper is created, so it can still
