@@ -38,15 +38,15 @@ namespace Norvatec.Crypto
         /// </summary>
         internal static bool IsRfc3161TimestampAuthority(this X509Certificate2 cert)
         {
-            var isCrtSign = false;
-            var criticalNonRepudiation = false;
+            var hasDigitalSignature = false;
+            var hasNonRepudiation = false;
             var criticalTimeStampUsage = false;
             foreach (var extension in cert.Extensions)
             {
                 if (extension is X509KeyUsageExtension keyUsageExtension)
                 {
-                    criticalNonRepudiation = criticalNonRepudiation || ((keyUsageExtension.KeyUsages & X509KeyUsageFlags.NonRepudiation) == X509KeyUsageFlags.NonRepudiation);
-                    isCrtSign = isCrtSign || (keyUsageExtension.KeyUsages & X509KeyUsageFlags.DigitalSignature) == X509KeyUsageFlags.DigitalSignature;
+                    hasNonRepudiation = hasNonRepudiation || ((keyUsageExtension.KeyUsages & X509KeyUsageFlags.NonRepudiation) == X509KeyUsageFlags.NonRepudiation);
+                    hasDigitalSignature = hasDigitalSignature || (keyUsageExtension.KeyUsages & X509KeyUsageFlags.DigitalSignature) == X509KeyUsageFlags.DigitalSignature;
                 }
                 else if (extension is X509EnhancedKeyUsageExtension eKeyUsageExtension)
                 {
@@ -64,7 +64,7 @@ namespace Norvatec.Crypto
                 }
             }
 
-            return isCrtSign && criticalNonRepudiation && criticalTimeStampUsage;
+            return hasDigitalSignature && hasNonRepudiation && criticalTimeStampUsage;
         }
 
         /// <summary>
@@ -123,7 +123,7 @@ namespace Norvatec.Crypto
         /// </summary>
         private static List<string> GetAlternativeNames(this X509Certificate2 cert, int nameTag)
         {
-            var dnsNames = new List<string>();
+            var names = new List<string>();
             foreach (var extension in cert.Extensions)
             {
                 if (extension.Oid.Value == X509Extensions.SubjectAlternativeName.Id)
@@ -136,12 +136,12 @@ namespace Norvatec.Crypto
                             GeneralName gn = GeneralName.GetInstance(tagged);
                             // The cast holds for tags 1 and 2, whose values are IA5 strings; a tag
                             // with a non-string value would throw here.
-                            dnsNames.Add(((IAsn1String)gn.Name).GetString());
+                            names.Add(((IAsn1String)gn.Name).GetString());
                         }
                     }
                 }
             }
-            return dnsNames;
+            return names;
         }
 
         public static List<string> GetOcspUris(this X509Certificate2 cert)
@@ -155,7 +155,7 @@ namespace Norvatec.Crypto
         /// </summary>
         private static List<string> GetAuthorityInfoAccessLocations(this X509Certificate2 cert, DerObjectIdentifier objectId)
         {
-            var ocspLocations = new List<string>();
+            var locations = new List<string>();
             string authorityInfoAccess = X509Extensions.AuthorityInfoAccess.Id;
             foreach (var extension in cert.Extensions)
             {
@@ -168,12 +168,12 @@ namespace Norvatec.Crypto
                     {
                         if (ad.AccessMethod.Id == objectId.Id)
                         {
-                            ocspLocations.Add(ad.AccessLocation.Name.ToString());
+                            locations.Add(ad.AccessLocation.Name.ToString());
                         }
                     }
                 }
             }
-            return ocspLocations;
+            return locations;
         }
 
         /// <summary>
